@@ -1,0 +1,394 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.VisualBasic.CompilerServices;
+using Microsoft.VisualBasic.Devices;
+using xNet;
+
+namespace FenmeZa
+{
+    public class ProxyChecker
+    {
+        private static void CheckProxyHTTP(string proxy)
+        {
+            using (HttpRequest httpRequest = new HttpRequest())
+            {
+                try
+                {
+                    // Erstellen Sie eine neue Anfrage mit Headern und einer Proxy-Adresse.
+                    httpRequest.UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/65.0.3325.183 Safari/537.36 Viv/1.96.1147.52";
+                    httpRequest.Proxy = xNet.HttpProxyClient.Parse(proxy);
+
+                    // Legen Sie die Verbindungszeit in Sekunden fest. ConnectTimeout und Timeout sind verschiedene Parameter.
+                    httpRequest.ConnectTimeout = 1000 * ProxyChecker.timeout;
+
+                    // Senden Sie eine GET-Anforderung und lesen Sie das HTTP-Antwortvertrag ok.
+                    httpRequest.Get("https://api.proxyscrape.com/?request=getproxies&proxytype=http&timeout=10000&country=all&ssl=all&anonymity=all", null);
+
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    Console.WriteLine("Açık - " + proxy + " - " + "HTTP/S");
+
+                    ProxyChecker.writer.FilePath = ProxyChecker.WorkingPath;
+                    ProxyChecker.writer.AppendToFile(proxy);
+                    Interlocked.Increment(ref ProxyChecker.working);
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception ex2 = ex;
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine("Kapalı - " + proxy);
+                    Interlocked.Increment(ref ProxyChecker.dead);
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        private static void CheckProxySocks4(string proxy)
+        {
+            using (HttpRequest httpRequest = new HttpRequest())
+            {
+                try
+                {
+                    // Erstellen Sie eine neue Anfrage mit Headern und einer Proxy-Adresse.
+                    httpRequest.UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/65.0.3325.183 Safari/537.36 Viv/1.96.1147.52";
+                    httpRequest.Proxy = xNet.Socks4ProxyClient.Parse(proxy);
+
+                    // Legen Sie die Verbindungszeit in Sekunden fest. ConnectTimeout und Timeout sind verschiedene Parameter.
+                    httpRequest.ConnectTimeout = 1000 * ProxyChecker.timeout;
+
+                    // Senden Sie eine GET-Anforderung und lesen Sie das HTTP-Antwortvertrag ok.
+                    httpRequest.Get("https://api.proxyscrape.com/?request=getproxies&proxytype=socks4&timeout=10000&country=all", null);
+
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    Console.WriteLine("Açık - " + proxy + " - " + "Socks4");
+
+                    ProxyChecker.writer.FilePath = ProxyChecker.WorkingPath;
+                    ProxyChecker.writer.AppendToFile(proxy);
+                    Interlocked.Increment(ref ProxyChecker.working);
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception ex2 = ex;
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine("Kapalı - " + proxy);
+                    Interlocked.Increment(ref ProxyChecker.dead);
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        private static void CheckProxySocks5(string proxy)
+        {
+            using (HttpRequest httpRequest = new HttpRequest())
+            {
+                try
+                {
+                    // Erstellen Sie eine neue Anfrage mit Headern und einer Proxy-Adresse.
+                    httpRequest.UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/65.0.3325.183 Safari/537.36 Viv/1.96.1147.52";
+                    httpRequest.Proxy = xNet.Socks5ProxyClient.Parse(proxy);
+
+                    // Legen Sie die Verbindungszeit in Sekunden fest. ConnectTimeout und Timeout sind verschiedene Parameter.
+                    httpRequest.ConnectTimeout = 1000 * ProxyChecker.timeout;
+
+                    // Senden Sie eine GET-Anforderung und lesen Sie das HTTP-Antwortvertrag ok.
+                    httpRequest.Get("https://api.proxyscrape.com/?request=getproxies&proxytype=socks5&timeout=10000&country=all", null);
+
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    Console.WriteLine("Açık - " + proxy + " - " + "Socks5");
+
+                    ProxyChecker.writer.FilePath = ProxyChecker.WorkingPath;
+                    ProxyChecker.writer.AppendToFile(proxy);
+                    Interlocked.Increment(ref ProxyChecker.working);
+                }
+                catch (HttpException ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    HttpException ex2 = ex;
+                    HttpException ex3 = ex2;
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine("Kapalı - " + proxy + ex3.Message);
+                    Interlocked.Increment(ref ProxyChecker.dead);
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        private static string CheckUrl(string data)
+        {
+            var apiregex = new Regex("CheckUrl\": \"(.*?)\"", RegexOptions.None).Match(data);
+            if (apiregex.Success == false)
+            {
+                Console.WriteLine("Yüklenemedi config.json!");
+                Thread.Sleep(5000);
+                Environment.Exit(0);
+                return "Yok";
+            }
+            return apiregex.Groups[1].Value;
+        }
+
+        private static List<string> proxyList = new List<string>();
+
+        private static int tested = 0;
+
+        private static int working = 0;
+
+        private static int dead = 0;
+
+        private static int threads = 0;
+
+        private static int timeout = 0;
+
+        private static int choice;
+
+        private static int choice1;
+
+        private static string data;
+
+        private static void GrabProxy()
+        {
+            try
+            {
+                System.IO.File.Delete("HTTPProxies.txt");
+                System.IO.File.Delete("HTTP_Working_Proxies.txt");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+            using (WebClient webClient = new WebClient())
+            {
+                if (choice == 1)
+                {
+                    webClient.DownloadFile(CheckUrl(data), "HTTP_Working_Proxies.txt");
+                    foreach (var proxy in File.ReadLines("HTTP_Working_Proxies.txt"))
+                        proxyList.Add(proxy);
+                }
+                else
+                {
+                    if (choice != 2)
+                    {
+                        try
+                        {
+                            Console.WriteLine("Proxy.txt : ");
+                            string[] file = File.ReadAllLines(Console.ReadLine().ToString());
+                            object[] array = file;
+                            int upperBound = array.Length;
+
+                            for (var num = 0; num < upperBound; num++)
+                            {
+                                object obj = array[num];
+                                proxyList.Add(obj.ToString());
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex4 = ex3;
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                    else
+                    {
+                        webClient.DownloadFile(ScrapeUrl(data), "HTTPProxies.txt");
+                        foreach (var proxy in File.ReadLines("HTTPProxies.txt"))
+                            proxyList.Add(proxy);
+                    }
+                }
+                ThreadPool.SetMinThreads(threads, threads);
+                ThreadPool.SetMaxThreads(threads, threads);
+                try
+                {
+                    var po = new ParallelOptions();
+                    po.MaxDegreeOfParallelism = threads;
+                    Parallel.ForEach(proxyList, po, delegate (string proxy, ParallelLoopState state)
+                    {
+                        if (choice1 == 1)
+                        {
+                            CheckProxyHTTP(proxy);
+                            Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
+                            Interlocked.Increment(ref tested);
+                        }
+                        else
+                        {
+                            if (choice1 == 2)
+                            {
+                                CheckProxySocks4(proxy);
+                                Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
+                                Interlocked.Increment(ref tested);
+                            }
+                            else
+                            {
+                                if (choice1 == 3)
+                                {
+                                    CheckProxySocks5(proxy);
+                                    Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
+                                    Interlocked.Increment(ref tested);
+                                }
+                            }
+                        }
+                    });
+                }
+                catch (Exception ex5)
+                {
+                    ProjectData.SetProjectError(ex5);
+                    Exception ex6 = ex5;
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        private static bool Http(string proxy)
+        {
+            bool result;
+            using (HttpRequest httpRequest = new HttpRequest())
+            {
+                try
+                {
+                    // Erstellen Sie eine neue Anfrage mit Headern und einer Proxy-Adresse.
+                    httpRequest.UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/65.0.3325.183 Safari/537.36 Viv/1.96.1147.52";
+                    httpRequest.Proxy = xNet.HttpProxyClient.Parse(proxy);
+
+                    // Legen Sie die Verbindungszeit in Sekunden fest. ConnectTimeout und Timeout sind verschiedene Parameter.
+                    httpRequest.ConnectTimeout = 1000 * ProxyChecker.timeout;
+
+                    // Senden Sie eine GET-Anforderung und lesen Sie das HTTP-Antwortvertrag ok.
+                    httpRequest.Get("http://203.0.113.10/judge/", null);
+
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    Console.WriteLine("Açık - " + proxy + " - " + "HTTP");
+
+                    ProxyChecker.writer.FilePath = ProxyChecker.WorkingPath;
+                    ProxyChecker.writer.AppendToFile(proxy);
+                    result = true;
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception ex2 = ex;
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine("Kapalı - " + proxy);
+                    result = false;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            
+            return result;
+        }
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            ProxyChecker.ReadJson();
+            ProxyChecker.UserInput();
+            ProxyChecker.GrabProxy();
+            Console.ReadKey();
+        }
+
+        private static readonly string WorkingPath = "Working.txt";
+
+        private static readonly Writer writer = new Writer();
+
+        private static void ReadJson()
+        {
+            data = System.IO.File.ReadAllText("Config.json").ToString();
+        }
+
+        private static string ScrapeUrl(string data)
+        {
+            var apiregex = new Regex("ScrapeUrl\": \"(.*?)\",", RegexOptions.None).Match(data);
+            if (apiregex.Success == false)
+            {
+                Console.WriteLine("Yüklenemedi config.json!");
+                Thread.Sleep(5000);
+                Environment.Exit(0);
+                return "Yok";
+            }
+            return apiregex.Groups[1].Value;
+        }
+
+        private static void UserInput()
+        {
+            Console.ForegroundColor = ConsoleColor.Yellow;
+            Console.Write("Proxy miktarı: ");
+            string input = Console.ReadLine().ToString();
+            Console.Write("Gecikme Süresi: ");
+            string input2 = Console.ReadLine().ToString();
+            Console.ForegroundColor = ConsoleColor.DarkMagenta;
+            Console.WriteLine("1 - Proxyscra.pe üzerinden proxy'leri yeniden kontrol edin (Zaten onlar tarafından kontrol edildi)");
+            Console.WriteLine("2 - Çek proxyscra.pe'den alıntı yapıldı (Onlar tarafından kontrol edilmedi ancak henüz kazındı)");
+            Console.WriteLine("3 - Proxy'leri kendi dosyasından kontrol edin");
+            string input3 = Console.ReadLine().ToString();
+            Console.ForegroundColor = ConsoleColor.DarkGray;
+            Console.WriteLine("1 - HTTP/S");
+            Console.WriteLine("2 - Socks4");
+            Console.WriteLine("3 - Socks5");
+            string input4 = Console.ReadLine().ToString();
+
+            threads = Convert.ToInt32(input);
+            timeout = Convert.ToInt32(input2);
+            choice = Convert.ToInt32(input3);
+            choice1 = Convert.ToInt32(input4);
+        }
+    }
+
+    public class Writer
+    {   
+        private static object locker = RuntimeHelpers.GetObjectValue(new object());
+
+        public string FilePath
+        {
+            get
+            {
+                return _FilePath;
+            }
+            set
+            {
+                _FilePath = value;
+            }
+        }
+
+        public void AppendToFile(string textToAppend)
+        {
+            object obj = locker;
+            ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+            bool flag = false;
+            try
+            {
+                Monitor.Enter(obj, ref flag);
+                using (var fileStream = new System.IO.FileStream(FilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read))
+                {
+
+                    using (var streamWriter = new System.IO.StreamWriter(fileStream, Encoding.Unicode))
+                    {
+                        streamWriter.WriteLine(textToAppend);
+                    }
+                }
+            }
+            finally
+            {
+                if (flag)
+                {
+                    Monitor.Exit(obj);
+                }
+            }
+        }
+
+        public Writer()
+        {
+        }
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private string _FilePath;
+    }
+}
