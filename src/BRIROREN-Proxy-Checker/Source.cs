@@ -215,24 +215,24 @@ namespace FenmeZa
                         if (choice1 == 1)
                         {
                             CheckProxyHTTP(proxy);
-                            Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                             Interlocked.Increment(ref tested);
+                            Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                         }
                         else
                         {
                             if (choice1 == 2)
                             {
                                 CheckProxySocks4(proxy);
-                                Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                                 Interlocked.Increment(ref tested);
+                                Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                             }
                             else
                             {
                                 if (choice1 == 3)
                                 {
                                     CheckProxySocks5(proxy);
-                                    Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                                     Interlocked.Increment(ref tested);
+                                    Console.Title = "ProxyChecker | By BRIROREN | Tested: " + tested + "/" + proxyList.Count + " Açık: " + working + " Kapalı: " + dead;
                                 }
                             }
                         }
