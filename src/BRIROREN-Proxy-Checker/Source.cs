@@ -108,11 +108,11 @@ namespace FenmeZa
                     ProxyChecker.writer.AppendToFile(proxy);
                     Interlocked.Increment(ref ProxyChecker.working);
                 }
-                catch (HttpException ex)
+                catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    HttpException ex2 = ex;
-                    HttpException ex3 = ex2;
+                    Exception ex2 = ex;
+                    Exception ex3 = ex2;
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("Kapalı - " + proxy + ex3.Message);
                     Interlocked.Increment(ref ProxyChecker.dead);

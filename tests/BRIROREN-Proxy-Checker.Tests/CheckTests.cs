@@ -5,7 +5,7 @@ namespace FenmeZa.Tests
 {
     public class CheckTests
     {
-        // Source 3 with each proxy type: the live proxy of the test world and a dead port, checked one at a time.
+        // Source 3 with each proxy type: a malformed line, the live proxy of the test world and a dead port, checked one at a time.
         [Theory]
         [InlineData("1", "HTTP/S", "\n")]
         [InlineData("2", "Socks4", "\n")]
@@ -14,12 +14,13 @@ namespace FenmeZa.Tests
         {
             string live = World.Proxies[label];
             string file = Path.GetTempFileName();
-            File.WriteAllLines(file, new[] { live, World.Dead });
+            File.WriteAllLines(file, new[] { "bozuk", live, World.Dead });
 
             var run = World.Run("{}", "1", "5", "3", type, file);
 
             Assert.Contains("Proxy miktarı: Gecikme Süresi: ", run.Output);
             Assert.Contains("Açık - " + live + " - " + label + "\n", run.Output);
+            Assert.Contains("Kapalı - bozuk", run.Output);
             Assert.Matches("Kapalı - " + World.Dead + afterDead, run.Output);
             Assert.Equal(new[] { live }, run.Working);
         }
