@@ -194,6 +194,7 @@ namespace FenmeZa
                         {
                             ProjectData.SetProjectError(ex3);
                             Exception ex4 = ex3;
+                            Console.WriteLine(ex4.Message);
                             ProjectData.ClearProjectError();
                         }
                     }
@@ -242,6 +243,7 @@ namespace FenmeZa
                 {
                     ProjectData.SetProjectError(ex5);
                     Exception ex6 = ex5;
+                    Console.WriteLine(ex6.Message);
                     ProjectData.ClearProjectError();
                 }
             }

@@ -24,5 +24,17 @@ namespace FenmeZa.Tests
             Assert.Matches("Kapalı - " + World.Dead + afterDead, run.Output);
             Assert.Equal(new[] { live }, run.Working);
         }
+
+        // Threads that the parallel check refuses stop it, and the program says why.
+        [Fact]
+        public void ZeroThreadsShowsTheError()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, new[] { World.Proxies["HTTP/S"] });
+
+            var run = World.Run("{}", "0", "5", "3", "1", file);
+
+            Assert.Contains("MaxDegreeOfParallelism", run.Output);
+        }
     }
 }
