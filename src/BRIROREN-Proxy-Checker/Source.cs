@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.VisualBasic.CompilerServices;
 using xNet;
 
 namespace FenmeZa
@@ -38,14 +36,11 @@ namespace FenmeZa
                     ProxyChecker.writer.AppendToFile(proxy);
                     Interlocked.Increment(ref ProxyChecker.working);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("Kapalı - " + proxy);
                     Interlocked.Increment(ref ProxyChecker.dead);
-                    ProjectData.ClearProjectError();
                 }
             }
         }
@@ -73,14 +68,11 @@ namespace FenmeZa
                     ProxyChecker.writer.AppendToFile(proxy);
                     Interlocked.Increment(ref ProxyChecker.working);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("Kapalı - " + proxy);
                     Interlocked.Increment(ref ProxyChecker.dead);
-                    ProjectData.ClearProjectError();
                 }
             }
         }
@@ -110,13 +102,9 @@ namespace FenmeZa
                 }
                 catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
-                    Exception ex3 = ex2;
                     Console.ForegroundColor = ConsoleColor.Red;
-                    Console.WriteLine("Kapalı - " + proxy + ex3.Message);
+                    Console.WriteLine("Kapalı - " + proxy + ex.Message);
                     Interlocked.Increment(ref ProxyChecker.dead);
-                    ProjectData.ClearProjectError();
                 }
             }
         }
@@ -159,11 +147,8 @@ namespace FenmeZa
                 System.IO.File.Delete("HTTPProxies.txt");
                 System.IO.File.Delete("HTTP_Working_Proxies.txt");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                ProjectData.ClearProjectError();
             }
             using (WebClient webClient = new WebClient())
             {
@@ -192,10 +177,7 @@ namespace FenmeZa
                         }
                         catch (Exception ex3)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            Exception ex4 = ex3;
-                            Console.WriteLine(ex4.Message);
-                            ProjectData.ClearProjectError();
+                            Console.WriteLine(ex3.Message);
                         }
                     }
                     else
@@ -241,10 +223,7 @@ namespace FenmeZa
                 }
                 catch (Exception ex5)
                 {
-                    ProjectData.SetProjectError(ex5);
-                    Exception ex6 = ex5;
-                    Console.WriteLine(ex6.Message);
-                    ProjectData.ClearProjectError();
+                    Console.WriteLine(ex5.Message);
                 }
             }
         }
@@ -273,14 +252,11 @@ namespace FenmeZa
                     ProxyChecker.writer.AppendToFile(proxy);
                     result = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("Kapalı - " + proxy);
                     result = false;
-                    ProjectData.ClearProjectError();
                 }
             }
             
@@ -345,7 +321,7 @@ namespace FenmeZa
 
     public class Writer
     {   
-        private static object locker = RuntimeHelpers.GetObjectValue(new object());
+        private static object locker = new object();
 
         public string FilePath
         {
@@ -362,7 +338,6 @@ namespace FenmeZa
         public void AppendToFile(string textToAppend)
         {
             object obj = locker;
-            ObjectFlowControl.CheckForSyncLockOnValueType(obj);
             bool flag = false;
             try
             {
