@@ -111,15 +111,15 @@ namespace FenmeZa
 
         private static string CheckUrl(string data)
         {
-            var apiregex = new Regex("CheckUrl\": \"(.*?)\"", RegexOptions.None).Match(data);
-            if (apiregex.Success == false)
+            var match = new Regex("CheckUrl\": \"(.*?)\"", RegexOptions.None).Match(data);
+            if (match.Success == false)
             {
                 Console.WriteLine("Yüklenemedi config.json!");
                 Thread.Sleep(5000);
                 Environment.Exit(0);
                 return "Yok";
             }
-            return apiregex.Groups[1].Value;
+            return match.Groups[1].Value;
         }
 
         private static List<string> proxyList = new List<string>();
@@ -134,9 +134,9 @@ namespace FenmeZa
 
         private static int timeout = 0;
 
-        private static int choice;
+        private static int source;
 
-        private static int choice1;
+        private static int proxyType;
 
         private static string data;
 
@@ -152,7 +152,7 @@ namespace FenmeZa
             }
             using (WebClient webClient = new WebClient())
             {
-                if (choice == 1)
+                if (source == 1)
                 {
                     webClient.DownloadFile(CheckUrl(data), "HTTP_Working_Proxies.txt");
                     foreach (var proxy in File.ReadLines("HTTP_Working_Proxies.txt"))
@@ -160,7 +160,7 @@ namespace FenmeZa
                 }
                 else
                 {
-                    if (choice != 2)
+                    if (source != 2)
                     {
                         try
                         {
@@ -175,9 +175,9 @@ namespace FenmeZa
                                 proxyList.Add(obj.ToString());
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine(ex3.Message);
+                            Console.WriteLine(ex.Message);
                         }
                     }
                     else
@@ -195,7 +195,7 @@ namespace FenmeZa
                     po.MaxDegreeOfParallelism = threads;
                     Parallel.ForEach(proxyList, po, delegate (string proxy, ParallelLoopState state)
                     {
-                        if (choice1 == 1)
+                        if (proxyType == 1)
                         {
                             CheckProxyHTTP(proxy);
                             Interlocked.Increment(ref tested);
@@ -203,7 +203,7 @@ namespace FenmeZa
                         }
                         else
                         {
-                            if (choice1 == 2)
+                            if (proxyType == 2)
                             {
                                 CheckProxySocks4(proxy);
                                 Interlocked.Increment(ref tested);
@@ -211,7 +211,7 @@ namespace FenmeZa
                             }
                             else
                             {
-                                if (choice1 == 3)
+                                if (proxyType == 3)
                                 {
                                     CheckProxySocks5(proxy);
                                     Interlocked.Increment(ref tested);
@@ -221,9 +221,9 @@ namespace FenmeZa
                         }
                     });
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    Console.WriteLine(ex5.Message);
+                    Console.WriteLine(ex.Message);
                 }
             }
         }
@@ -283,39 +283,39 @@ namespace FenmeZa
 
         private static string ScrapeUrl(string data)
         {
-            var apiregex = new Regex("ScrapeUrl\": \"(.*?)\",", RegexOptions.None).Match(data);
-            if (apiregex.Success == false)
+            var match = new Regex("ScrapeUrl\": \"(.*?)\",", RegexOptions.None).Match(data);
+            if (match.Success == false)
             {
                 Console.WriteLine("Yüklenemedi config.json!");
                 Thread.Sleep(5000);
                 Environment.Exit(0);
                 return "Yok";
             }
-            return apiregex.Groups[1].Value;
+            return match.Groups[1].Value;
         }
 
         private static void UserInput()
         {
             Console.ForegroundColor = ConsoleColor.Yellow;
             Console.Write("Proxy miktarı: ");
-            string input = Console.ReadLine().ToString();
+            string threadsInput = Console.ReadLine().ToString();
             Console.Write("Gecikme Süresi: ");
-            string input2 = Console.ReadLine().ToString();
+            string timeoutInput = Console.ReadLine().ToString();
             Console.ForegroundColor = ConsoleColor.DarkMagenta;
             Console.WriteLine("1 - Proxyscra.pe üzerinden proxy'leri yeniden kontrol edin (Zaten onlar tarafından kontrol edildi)");
             Console.WriteLine("2 - Çek proxyscra.pe'den alıntı yapıldı (Onlar tarafından kontrol edilmedi ancak henüz kazındı)");
             Console.WriteLine("3 - Proxy'leri kendi dosyasından kontrol edin");
-            string input3 = Console.ReadLine().ToString();
+            string sourceInput = Console.ReadLine().ToString();
             Console.ForegroundColor = ConsoleColor.DarkGray;
             Console.WriteLine("1 - HTTP/S");
             Console.WriteLine("2 - Socks4");
             Console.WriteLine("3 - Socks5");
-            string input4 = Console.ReadLine().ToString();
+            string proxyTypeInput = Console.ReadLine().ToString();
 
-            threads = Convert.ToInt32(input);
-            timeout = Convert.ToInt32(input2);
-            choice = Convert.ToInt32(input3);
-            choice1 = Convert.ToInt32(input4);
+            threads = Convert.ToInt32(threadsInput);
+            timeout = Convert.ToInt32(timeoutInput);
+            source = Convert.ToInt32(sourceInput);
+            proxyType = Convert.ToInt32(proxyTypeInput);
         }
     }
 
@@ -338,10 +338,10 @@ namespace FenmeZa
         public void AppendToFile(string textToAppend)
         {
             object obj = locker;
-            bool flag = false;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(obj, ref flag);
+                Monitor.Enter(obj, ref lockTaken);
                 using (var fileStream = new System.IO.FileStream(FilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read))
                 {
 
@@ -353,7 +353,7 @@ namespace FenmeZa
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(obj);
                 }
