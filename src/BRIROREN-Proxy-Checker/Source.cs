@@ -278,7 +278,7 @@ namespace FenmeZa
 
         private static void ReadJson()
         {
-            data = System.IO.File.ReadAllText("Config.json").ToString();
+            data = System.IO.File.ReadAllText("Config.json");
         }
 
         private static string ScrapeUrl(string data)
